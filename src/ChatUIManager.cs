@@ -479,9 +479,8 @@ public class ChatUIManager : MonoBehaviour
                 bool listJustRefreshed = false;
                 if (localConversations.Find(c => c.id == currentConversationId) == null)
                 {
-                    // Not awaited, so the lookup below nearly always runs against the just-cleared
-                    // list and falls back to the temporary title.
-                    RefreshConversationList(); // 新对话，先刷新列表
+                    // Awaited, so the lookup below runs against the refreshed list.
+                    await RefreshConversationListAsync(); // 新对话，先刷新列表
                     listJustRefreshed = true;
                 }
                 ConversationData currentConv = localConversations.Find(c => c.id == currentConversationId);

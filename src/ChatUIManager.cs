@@ -463,7 +463,9 @@ public class ChatUIManager : MonoBehaviour
         AddMessageToUI(query, true, DateTimeOffset.UtcNow.ToUnixTimeSeconds()); // 先显示用户输入
 
         // Null conversation id asks the service to start a new conversation.
+        string sentConversationId = currentConversationId;
         var response = await apiService.SendMessageAsync(query, currentConversationId, null);
+        if (currentConversationId != sentConversationId) return; // Another conversation was opened meanwhile.
 
         if (response != null && !string.IsNullOrEmpty(response.answer))
         {
@@ -570,6 +572,7 @@ public class ChatUIManager : MonoBehaviour
         ClearChatHistory();
         // The chat area is cleared before the request, so a failed load leaves it empty.
         var messagesResponse = await apiService.GetConversationMessagesAsync(conversationId);
+        if (currentConversationId != conversationId) return; // Another conversation was opened meanwhile.
         if (messagesResponse != null && messagesResponse.data != null)
         {
             foreach (var msg in messagesResponse.data)

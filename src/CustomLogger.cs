@@ -24,21 +24,21 @@ public class CustomLogger
         // newline.
         string timestampedMessage = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] [{level}]: {message}{Environment.NewLine}";
 
-        // 确保目录存在
-        string directoryPath = Path.GetDirectoryName(LogFilePath);
-        // Runs on every call and sits outside the try, so a failure to create the folder throws to
-        // the caller instead of being logged.
-        if (!Directory.Exists(directoryPath))
-        {
-            Directory.CreateDirectory(directoryPath);
-        }
-
         // Serializes appends within this process so lines from different threads do not
         // interleave.
         lock (LockObj)
         {
             try
             {
+                // 确保目录存在
+                string directoryPath = Path.GetDirectoryName(LogFilePath);
+                // Runs on every call, inside the try, so a failure to create the folder is reported
+                // like a failed write.
+                if (!Directory.Exists(directoryPath))
+                {
+                    Directory.CreateDirectory(directoryPath);
+                }
+
                 // Opened and closed on each call in append mode, so every line is flushed at once
                 // at the cost of a file open per message.
                 using (StreamWriter writer = new StreamWriter(LogFilePath, true))

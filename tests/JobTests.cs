@@ -105,6 +105,11 @@ public class JobTests
         Assert.NotNull(player.Find("LoginPanel"));
         // The client's failed request is in the log.
         Assert.Contains("[Error]: Dify GET /info failed: 401", File.ReadLines(Path.Combine(Application.streamingAssetsPath, "log", "log.txt")).Last());
+
+        // Where the log folder cannot be made, the refusal is still shown.
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(folder, "StreamingAssets"), "");
+        Assert.Contains("ErrorPrompt: 输入信息不正确", RunStart(folder, $"type BaseURL {Url}\ntype ApiKey wrong\ntype UserId bob\nclick Save\n", true).output);
     }
 
     [Fact]

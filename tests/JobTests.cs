@@ -8,7 +8,7 @@ using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
-/// One test a job of ../shared/JOBS.md, through the scene and frame loop of the start (example/),
+/// One test a job of the program, through the scene and frame loop of the start (example/),
 /// against the stand-in Dify server started in-process.
 /// </summary>
 public class JobTests
